@@ -34,10 +34,10 @@ namespace SOLNOTEC.Devices
 			isReadOnly = true;
 			hasPolling = false;
 
-			// A doorbell is recognised only by the presence of a "subscriber_id" key, whatever its
+			// A doorbell is recognised only by the presence of the DoorbellChime trait, whatever its
 			// value. That choice decides the model, the default name and whether the ring event is
 			// offered.
-			setDoorbell(deviceInfo?["subscriber_id"] != null);
+			setDoorbell(deviceInfo?["sdm.devices.traits.DoorbellChime"] != null);
 
 			Model = isDoorbell ? "Nest Doorbell" : ((deviceName ?? String.Empty).EndsWith("_WESTINGHOUSE") ? "Nest Camera IQ" : "Dropcam Pro");
 
@@ -46,11 +46,11 @@ namespace SOLNOTEC.Devices
 			state = SOLNOTECMoveState.opened;
 
 			// Set the event flags supported by this camera
-			if (deviceInfo?["last_is_streaming"] != null) events.Add(evMotion);
+			if (deviceInfo?["sdm.devices.traits.CameraMotion"] != null) events.Add(evMotion);
 			// Each event kind is offered when its key exists in the description; the key's value
 			// is never read.
-			if (deviceInfo?["last_has_sound"] != null) events.Add(evSound);
-			if (deviceInfo?["last_has_person"] != null) events.Add(evPerson);
+			if (deviceInfo?["sdm.devices.traits.CameraSound"] != null) events.Add(evSound);
+			if (deviceInfo?["sdm.devices.traits.CameraPerson"] != null) events.Add(evPerson);
 			if (isDoorbell) events.Add(evRing);
 
 		}
@@ -104,7 +104,7 @@ namespace SOLNOTEC.Devices
 
 			Name = SOLNOTECGoogleNest.nameOf(deviceInfo, countryCode, defaultName()) ?? Name;
 
-			String status = SOLNOTECGoogleNest.text(deviceInfo?["online"]?["value"]);
+			String status = SOLNOTECGoogleNest.text(deviceInfo?["sdm.devices.traits.Connectivity"]?["status"]);
 			// "ONLINE" means available and any other text means unavailable. With no status, a
 			// full update assumes available and a partial update leaves the flag unchanged.
 			if (status != null)

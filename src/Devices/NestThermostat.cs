@@ -19,7 +19,7 @@ namespace SOLNOTEC.Devices
 {
 	public class NestThermostat : CPLLCHVACDevice
 	{
-		public const string cEco = "Eco";
+		public const string cEco = "MANUAL_ECO";
 		public const string cNormal = "Normal";
 		private readonly SOLNOTECGoogleNest nest;
 		private readonly object _debounce = new object();
@@ -65,11 +65,11 @@ namespace SOLNOTEC.Devices
 			// We need a non-null baseline for all property accessors
 			this.deviceInfo = deviceInfo ?? new JObject();
 
-			// Any scale other than "C", including a missing one, is treated as Fahrenheit.
-			isCentigrade = (SOLNOTECGoogleNest.text(this.deviceInfo?["display_settings"]?["temperature_scale"]) ?? string.Empty) == "C";
+			// Any scale other than "CELSIUS", including a missing one, is treated as Fahrenheit.
+			isCentigrade = (SOLNOTECGoogleNest.text(this.deviceInfo?["sdm.devices.traits.Settings"]?["temperatureScale"]) ?? string.Empty) == "CELSIUS";
 
-			hasHumidity = this.deviceInfo?["humidity_control_settings"] != null;
-			setHasFanTimer(this.deviceInfo?["fan_timer"] != null);
+			hasHumidity = this.deviceInfo?["sdm.devices.traits.Humidity"] != null;
+			setHasFanTimer(this.deviceInfo?["sdm.devices.traits.Fan"] != null);
 
 			Name = SOLNOTECGoogleNest.nameOf(this.deviceInfo, countryCode, "Thermostat") ?? "Thermostat";
 
@@ -187,9 +187,9 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke("NestThermostat » " + Name + " » populateModes » invoked");
 
-			JArray available = this.deviceInfo?["settings"]?["modes"] as JArray;
+			JArray available = this.deviceInfo?["sdm.devices.traits.ThermostatMode"]?["availableModes"] as JArray;
 
-			// Without a "modes" array all four modes are assumed, and OFF is added whatever the
+			// Without an "availableModes" array all four modes are assumed, and OFF is added whatever the
 			// list holds.
 			List<string> modes = available != null ? available.Select(m => m.ToString()).ToList() : new List<string>() { "OFF", "HEAT", "COOL", "HEATCOOL" };
 
@@ -205,13 +205,13 @@ namespace SOLNOTEC.Devices
 				fanModes.Add(controlOn, "ON");
 			}
 
-			JArray smart = this.deviceInfo?["eco"]?["modes"] as JArray;
+			JArray smart = this.deviceInfo?["sdm.devices.traits.ThermostatEco"]?["availableModes"] as JArray;
 
-			// Eco is offered only when the eco "modes" array contains "HEAT"; otherwise smartModes
+			// Eco is offered only when the eco "availableModes" array contains cEco; otherwise smartModes
 			// stays empty and update leaves currentSmart blank.
 			if (smart != null)
 			{
-				if (smart.Any(v => v.ToString() == "HEAT"))
+				if (smart.Any(v => v.ToString() == cEco))
 				{
 					smartModes.Add(controlNormal, "OFF");
 					smartModes.Add(controlAlt, cEco);
@@ -272,7 +272,7 @@ namespace SOLNOTEC.Devices
 			// Null or unknown UI keys are ignored; a known key maps to its API mode string.
 			if (!modes.TryGetValue(mode ?? string.Empty, out string command)) return;
 
-			if (nest.upload(this, "sdm.devices.commands.ThermostatMode.SetMode", new JObject()
+			if (nest.WriteThermostat(this, "sdm.devices.commands.ThermostatMode.SetMode", new JObject()
 			{
 				{ "mode", command }
 			}))
@@ -300,7 +300,7 @@ namespace SOLNOTEC.Devices
 				def["duration"] = String.Format("{0}s", 3600);
 			}
 
-			nest.upload(this, "sdm.devices.commands.Fan.SetTimer", def);
+			nest.WriteThermostat(this, "sdm.devices.commands.Fan.SetTimer", def);
 
 			// Skip save of new state as the API call will produce a request
 		}
@@ -310,7 +310,7 @@ namespace SOLNOTEC.Devices
 
 			if (!smartModes.TryGetValue(command ?? string.Empty, out string smart)) return;
 
-			if (nest.upload(this, "sdm.devices.commands.ThermostatEco.SetMode", new JObject()
+			if (nest.WriteThermostat(this, "sdm.devices.commands.ThermostatEco.SetMode", new JObject()
 			{
 				{ "mode", smart }
 			}))
@@ -342,7 +342,7 @@ namespace SOLNOTEC.Devices
 					setBoundedRange(celsius, Math.Max(use(coolCelsius, celsius + 1.5d), (celsius + 1.5d)));
 					break;
 				default:
-					nest.upload(this, "sdm.devices.commands.ThermostatTemperatureSetpoint.SetHeat");
+					nest.FailThermostat(this, "sdm.devices.commands.ThermostatTemperatureSetpoint.SetHeat");
 					break;
 			}
 
@@ -368,7 +368,7 @@ namespace SOLNOTEC.Devices
 					setBoundedRange(Math.Min(use(heatCelsius, celsius - 1.5d), celsius - 1.5d), celsius);
 					break;
 				default:
-					nest.upload(this, "sdm.devices.commands.ThermostatTemperatureSetpoint.SetCool");
+					nest.FailThermostat(this, "sdm.devices.commands.ThermostatTemperatureSetpoint.SetCool");
 					break;
 			}
 
@@ -400,7 +400,7 @@ namespace SOLNOTEC.Devices
 					break;
 
 				default:
-					nest.upload(this, "sdm.devices.commands.ThermostatTemperatureSetpoint.SetRange");
+					nest.FailThermostat(this, "sdm.devices.commands.ThermostatTemperatureSetpoint.SetRange");
 					break;
 			}
 		}
@@ -416,7 +416,7 @@ namespace SOLNOTEC.Devices
 			// We only allow set of temps in non eco mode since no stated API support or official attribution
 			if (!isEco) return true;
 
-			nest.upload(this, "Upload of new temperatures during Eco mode attempted [" + command + "], device must not be in Eco mode.");
+			nest.FailThermostat(this, "Upload of new temperatures during Eco mode attempted [" + command + "], device must not be in Eco mode.");
 			return false;
 		}
 		private void setBoundedRange(double low, double high)
@@ -471,7 +471,7 @@ namespace SOLNOTEC.Devices
 
 				foreach (var entry in pending)
 				{
-					nest.upload(this, entry.Key, entry.Value);
+					nest.WriteThermostat(this, entry.Key, entry.Value);
 				}
 			}
 			catch (Exception ex)
@@ -567,17 +567,17 @@ namespace SOLNOTEC.Devices
 
 				Name = SOLNOTECGoogleNest.nameOf(info(), countryCode, "Thermostat") ?? Name;
 
-				String unit = SOLNOTECGoogleNest.text(info()["display_settings"]?["temperature_scale"]);
+				String unit = SOLNOTECGoogleNest.text(info()["sdm.devices.traits.Settings"]?["temperatureScale"]);
 
 				// A change of scale rebuilds the limits and steps; a missing scale keeps the
 				// current one.
-				if (unit != null && (unit == "C") != isCentigrade)
+				if (unit != null && (unit == "CELSIUS") != isCentigrade)
 				{
-					isCentigrade = unit == "C";
+					isCentigrade = unit == "CELSIUS";
 					populateSetPoints();
 				}
 
-				String status = SOLNOTECGoogleNest.text(info()["online"]?["value"]);
+				String status = SOLNOTECGoogleNest.text(info()["sdm.devices.traits.Connectivity"]?["status"]);
 				if (status != null)
 				{
 					isAvailable = (status == "ONLINE");
@@ -592,7 +592,7 @@ namespace SOLNOTEC.Devices
 					currentTemp = Math.Round(isCentigrade ? (double)ambient : (double)ambient * 9.0d / 5.0d + 32.0d, 1);
 				}
 
-				double? ambientHumidity = SOLNOTECJson.number(info()["humidity_control_settings"]?["ambientHumidityPercent"], false);
+				double? ambientHumidity = SOLNOTECJson.number(info()["sdm.devices.traits.Humidity"]?["ambientHumidityPercent"], false);
 
 				if (ambientHumidity != null)
 				{
@@ -600,10 +600,10 @@ namespace SOLNOTEC.Devices
 				}
 
 				// Fields missing from the stored JSON keep their previous values.
-				setApiMode(SOLNOTECGoogleNest.text(info()["settings"]?["mode"]) ?? apiMode);
-				setEcoMode(SOLNOTECGoogleNest.text(info()["eco"]?["mode"]) ?? ecoMode);
-				setHvacStatus(SOLNOTECGoogleNest.text(info()["hvac_status"]?["value"]) ?? hvacStatus);
-				setFanTimer(SOLNOTECGoogleNest.text(info()["fan_timer"]?["timerMode"]) ?? fanTimer);
+				setApiMode(SOLNOTECGoogleNest.text(info()["sdm.devices.traits.ThermostatMode"]?["mode"]) ?? apiMode);
+				setEcoMode(SOLNOTECGoogleNest.text(info()["sdm.devices.traits.ThermostatEco"]?["mode"]) ?? ecoMode);
+				setHvacStatus(SOLNOTECGoogleNest.text(info()["sdm.devices.traits.ThermostatHvac"]?["status"]) ?? hvacStatus);
+				setFanTimer(SOLNOTECGoogleNest.text(info()["sdm.devices.traits.Fan"]?["timerMode"]) ?? fanTimer);
 
 				acMode = apiMode;
 				isOn = apiMode != "OFF";
@@ -613,7 +613,7 @@ namespace SOLNOTEC.Devices
 
 				// In Eco mode the setpoints come from the eco section instead of the setpoint
 				// trait.
-				var reading = isEco ? info()["eco"] as JObject : info()["sdm.devices.traits.ThermostatTemperatureSetpoint"] as JObject;
+				var reading = isEco ? info()["sdm.devices.traits.ThermostatEco"] as JObject : info()["sdm.devices.traits.ThermostatTemperatureSetpoint"] as JObject;
 
 				double? heat = SOLNOTECJson.number(reading?["heatCelsius"], false);
 				double? cool = SOLNOTECJson.number(reading?["coolCelsius"], false);

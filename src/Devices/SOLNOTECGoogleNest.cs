@@ -34,6 +34,12 @@ namespace SOLNOTEC.Devices
         public const string cAuthHost = "https://nestservices.google.com/";
         public const string cRedirect = "https://www.google.com";
         /// <summary>
+        /// The sign-in option's address before credentials give the full one, and where the
+        /// sign-in leads back to with the code.
+        /// </summary>
+        public const string defaultSignIn = cAuthHost;
+        public const string defaultThroughput = cRedirect;
+        /// <summary>
         /// The two scopes are separated by a space; signInAddress escapes the whole string, so the
         /// space is sent as %20.
         /// </summary>
@@ -595,7 +601,7 @@ namespace SOLNOTEC.Devices
             }
             lock (Devices)
             {
-                foreach (NestThermostat t in Devices.Values.OfType<NestThermostat>()) t.StopFan();
+                foreach (NestThermostat t in Devices.Values.OfType<NestThermostat>()) t.forcePending();
             }
             lock (mPollingLock)
             {
@@ -680,7 +686,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 string by = Uri.EscapeDataString(projectId.Trim());
-                JObject json = Fetch("EnumerateDevices", () => ApiUrl() + "enterprises/" + by + "/devices");
+                JObject json = Fetch("EnumerateDevices", () => mApi.getString(ApiUrl() + "enterprises/" + by + "/devices", null));
                 if (json == null) return false;
                 JArray devices = json["devices"] as JArray;
                 if (devices != null) foreach (JObject device in devices.OfType<JObject>()) IntroduceDevice(device);
@@ -719,16 +725,16 @@ namespace SOLNOTEC.Devices
                 // Checked again under the lock, so two threads introducing the same ID add one
                 // device; the loser's object is dropped before any callback.
                 lock (Devices) { if (Devices.ContainsKey(id)) return; Devices[id] = made; }
-                (made as NestThermostat)?.ReadTraits(traits, room, true);
-                (made as NestCamera)?.ReadTraits(traits, room, true);
+                (made as NestThermostat)?.update(traits, room, true);
+                (made as NestCamera)?.update(traits, room, true);
                 onConsole?.Invoke(string.Format("SOLNOTECGoogleNest: {0}", made));
                 onAdd?.Invoke(made);
             }
             else
             {
                 bool changed = false;
-                if (have is NestThermostat) changed = ((NestThermostat)have).ReadTraits(traits, room, true);
-                if (have is NestCamera) changed = ((NestCamera)have).ReadTraits(traits, room, true);
+                if (have is NestThermostat) changed = ((NestThermostat)have).update(traits, room, true);
+                if (have is NestCamera) changed = ((NestCamera)have).update(traits, room, true);
                 if (changed) onUpdate?.Invoke(have);
             }
         }
@@ -740,7 +746,7 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.CommandDevice " + device.Name);
-            JObject json = Fetch("EnumerateDevices", () => ApiUrl() + command);
+            JObject json = Fetch("EnumerateDevices", () => mApi.getString(ApiUrl() + command, null));
             if (json != null) IntroduceDevice(json);
         }
         /// <summary>
@@ -819,11 +825,11 @@ namespace SOLNOTEC.Devices
             if (target == null) return false;
             try
             {
-                JObject request = new JObject { { "command", "sdm.devices.commands.ThermostatEco." + oid }, { "params", body ?? new JObject() } };
-                if (Fetch(target.Name + " " + oid, () => ApiUrl() + target.resource + ":executeDevice") == null)
+                JObject request = new JObject { { "command", oid }, { "params", body ?? new JObject() } };
+                if (Fetch(target.Name + " " + oid, () => mApi.postString(ApiUrl() + target.resource + ":executeDevice", request.ToString(Formatting.None), null, "application/json")) == null)
                 {
                     CommandDevice(target, target.resource);
-                    target.ClearOptimistic();
+                    target.revert();
                     onUpdate?.Invoke(target);
                     return false;
                 }
@@ -843,7 +849,7 @@ namespace SOLNOTEC.Devices
                 onConsole("SOLNOTECGoogleNest.FailThermostat " + target?.Name + " " + oid);
             if (onError != null) onError("Google Nest: " + target?.Name + "=" + oid);
             if (target == null) return;
-            target.RestoreOptimistic();
+            target.revert();
             if (onUpdate != null) onUpdate(target);
         }
         /// <summary>
@@ -913,7 +919,7 @@ namespace SOLNOTEC.Devices
                 if (!signedIn) { wait = isRefused ? 300 : 30; return; }
                 DateTime from = DateTime.UtcNow;
                 string path = subscription.Trim().TrimStart('/');
-                string body = http.postString(path + ":pull", "{\"maxMessages\":20}", null, "https");
+                string body = http.postString(path + ":pull", "{\"maxMessages\":20}", null, "application/json");
                 // Checked again after the blocking request, which may have outlasted a StopEvents
                 // or a new Link.
                 if (owner != mPollingGeneration) return;
@@ -1005,7 +1011,7 @@ namespace SOLNOTEC.Devices
             }
             if (acks.Count > 0)
             {
-                http.postString(path + ":acknowledge", new JObject { { "ackIds", acks } }.ToString(Formatting.None), null, "https");
+                http.postString(path + ":acknowledge", new JObject { { "ackIds", acks } }.ToString(Formatting.None), null, "application/json");
                 if (http.Outcome != HttpOutcome.Ok)
                 {
                     // Unacknowledged messages come back later; RememberEvent absorbs repeated
@@ -1059,9 +1065,9 @@ namespace SOLNOTEC.Devices
             if (traits != null)
             {
                 NestThermostat t = device as NestThermostat;
-                if (t != null && t.ReadTraits(traits, null, false)) onUpdate?.Invoke(t);
+                if (t != null && t.update(traits, null, false)) onUpdate?.Invoke(t);
                 NestCamera m = device as NestCamera;
-                if (m != null && m.ReadTraits(traits, null, false)) onUpdate?.Invoke(m);
+                if (m != null && m.update(traits, null, false)) onUpdate?.Invoke(m);
             }
             JObject events = update["events"] as JObject;
             NestCamera camera = device as NestCamera;
@@ -1087,10 +1093,10 @@ namespace SOLNOTEC.Devices
         {
             switch (name)
             {
-                case "sdm.devices.events.CameraMotion.Motion": return NestCamera.cEventMotion;
-                case "sdm.devices.events.CameraPerson.Person": return NestCamera.cEventPerson;
-                case "sdm.devices.events.CameraSound.Sound": return NestCamera.cEventSound;
-                case "sdm.devices.events.DoorbellChime.Chime": return NestCamera.cEventDoorbell;
+                case "sdm.devices.events.CameraMotion.Motion": return NestCamera.evMotion;
+                case "sdm.devices.events.CameraPerson.Person": return NestCamera.evPerson;
+                case "sdm.devices.events.CameraSound.Sound": return NestCamera.evSound;
+                case "sdm.devices.events.DoorbellChime.Chime": return NestCamera.evRing;
                 default: return null;
             }
         }
@@ -1119,10 +1125,10 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.EventHappened " + camera.Name + " " + type);
-            if (type == NestCamera.cEventMotion || type == NestCamera.cEventPerson)
+            if (type == NestCamera.evMotion || type == NestCamera.evPerson)
             {
                 bool wasOn = camera.isOn;
-                camera.Hold(true);
+                camera.update(true);
                 lock (mHolds)
                 {
                     SOLNOTECTimer old;
@@ -1146,7 +1152,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 lock (mHolds) mHolds.Remove(camera.ID);
-                camera.Hold(false);
+                camera.update(false);
                 onUpdate?.Invoke(camera);
             }
             catch (Exception e) { if (onException != null) onException("SOLNOTECGoogleNest.ClearCameraEvents", e); }

@@ -16,6 +16,27 @@ namespace SOLNOTEC.SDK.Platform
 {
     public class CPLLCSDKPairedAppliance : CPLLCSDKPlatformExtension
     {
+        #region Constructor
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, string uxType, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            _appliance = device;
+            Base = this;
+            Entity = this;
+            _module = "SOLNOTEC.SDK.Platform.CPLLCSDKPairedAppliance";
+            isTesting = Settings.isTesting = testing;
+            UxCategory = SOLNOTEC.SDK.Definitions.DeviceUxCategory.Appliance;
+
+            ovenType(uxType, out string itemHmiCategories, out string itemStatusType);
+            Settings.ui = itemHmiCategories;
+            Settings.coverType = itemStatusType;
+            Settings.isDevice = true;
+
+            deviceAppliance(new CPLLCSDKDeviceAppliance(Base, device));
+            deviceAppliance().establishAttributes(ApplyConfigurationItems);
+        }
+        #endregion
         #region Variables
         private SOLNOTECApplianceDevice _appliance;
         private CPLLCSDKDeviceAppliance _deviceAppliance;

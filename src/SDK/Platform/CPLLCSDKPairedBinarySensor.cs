@@ -15,6 +15,31 @@ namespace SOLNOTEC.SDK.Platform
 {
     public class CPLLCSDKPairedBinarySensor : CPLLCSDKPlatformExtension
     {
+        #region Constructor
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing, string ui, string coverType, string textOpen, string textClose, string textDefault, List<string> events, string iconOpen, string iconClose)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            _sensor = device;
+            Base = this;
+            Entity = this;
+            _module = "SOLNOTEC.SDK.Platform.CPLLCSDKPairedBinarySensor";
+            isTesting = Settings.isTesting = testing;
+            UxCategory = SOLNOTEC.SDK.Definitions.DeviceUxCategory.Sensor;
+
+            Settings.ui = ui;
+            Settings.isDevice = true;
+            Settings.coverType = coverType;
+            Settings.textOpen = textOpen;
+            Settings.textClose = textClose;
+            Settings.textDefault = textDefault;
+            Settings.iconOpen = iconOpen;
+            Settings.iconClose = iconClose;
+
+            deviceRelay(new CPLLCSDKDeviceRelay(Base, device, events));
+            deviceRelay().establishAttributes(ApplyConfigurationItems);
+        }
+        #endregion
         #region Variables
         private SOLNOTECRelayDevice _sensor;
 

@@ -23,6 +23,22 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
 {
     public class Platform : CPLLCSDKPlatform
     {
+        #region Option names
+        public const string platformGoogleNestStep = "GoogleNest";
+        public const string platformGoogleNestId = "GoogleNestId";
+        public const string platformGoogleNestClient = "GoogleNestClient";
+        public const string platformGoogleNestSecret = "GoogleNestSecret";
+        public const string platformGoogleNestSignIn = "GoogleNestSignIn";
+        public const string platformGoogleNestCode = "GoogleNestCode";
+        public const string platformGoogleNestSubscription = "GoogleNestSubscription";
+        public const string platformPolling = "GoogleNestPolling";
+        public const string platformFakeBase = "GoogleNestFakeBase";
+        public const string storedAccessToken = "StoredAccessToken";
+        public const string storedSignIn = "StoredSignIn";
+        public const string storedState = "StoredState";
+        public const string storedStateRequest = "Request";
+        public const string storedStateValid = "Valid";
+        #endregion
         #region Constructors
         /// <summary>
         /// Driver name and support link handed to the base class; it is static so the
@@ -53,6 +69,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
                 onException("Constructor.Platform", e);
             }
         }
+        public bool isLinked => _nestSDK.isLinked;
         #endregion
         #region Disposal
         /// <summary>
