@@ -320,7 +320,7 @@ namespace SOLNOTEC.License
 			foreach (var prefix in prefixes)
 			{
 				// Support major.minor , major.minor.build[suffix] and major.minor.build.revision version values
-				match = System.Text.RegularExpressions.Regex.Match(reply ?? string.Empty, System.Text.RegularExpressions.Regex.Escape(prefix) + @"\s*((\d{1,4})\.(\d{1,4}?)\.*\d*\.*\d*[^\r\n]*)");
+				match = System.Text.RegularExpressions.Regex.Match(reply ?? string.Empty, System.Text.RegularExpressions.Regex.Escape(prefix) + @"\s*((\d{1,4})\.(\d{1,4})\.*\d*\.*\d*[^\r\n]*)");
 				if (match.Success) break;
 			}
 
