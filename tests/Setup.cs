@@ -2,6 +2,7 @@
 // test reaches the network; the cloud replacement is reached directly through fakeBase.
 using System;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace Tests
 {
@@ -13,6 +14,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:9");
             Environment.SetEnvironmentVariable("HTTP_PROXY", "http://127.0.0.1:9");
             Environment.SetEnvironmentVariable("NO_PROXY", "127.0.0.1");
+            // Tests wait on blocking calls; enough pool threads keep the driver's timers on time.
+            ThreadPool.SetMinThreads(64, 64);
         }
     }
 }
