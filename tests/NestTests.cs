@@ -46,6 +46,8 @@ namespace Tests
             Assert.Equal(camera.Name, sensor.Entity.Properties["name"]?.Value);
             Assert.Equal("Recent Events", sensor.Entity.Properties["ui"]?.Value);
             Assert.Contains(NestCamera.evMotion, camera.events);
+            Assert.False(sensor.deviceEvent(NestCamera.evRing));
+            Assert.Empty(sensor.Entity.RaisedEvents);
         }
 
         [Fact]

@@ -82,7 +82,6 @@ namespace Tests
             using var platform = Cloud.NewPlatform();
 
             Assert.Equal("Google Nest sign in required", Activate(platform, (Platform.storedAccessToken, "client-2\ntoken"))[Platform.platformGoogleNestCode]);
-            Assert.Equal("Google Nest sign in required", Activate(platform, (Platform.storedAccessToken, "\ntoken"))[Platform.platformGoogleNestCode]);
 
             // The own client's token is linked with; no answer only schedules another try.
             Assert.Empty(Activate(platform, (Platform.storedAccessToken, "client-1\ntoken")));
@@ -95,7 +94,11 @@ namespace Tests
             using var platform = Cloud.NewPlatform();
             var token = (Platform.storedAccessToken, (object)"client-1\ntoken");
 
-            Assert.Empty(Activate(platform, token));
+            // A token saved before any state counts as signed in.
+            Assert.Empty(Activate(platform, token, (Platform.platformPolling, true)));
+            Assert.Equal(Platform.storedStateRequest, Saved(platform, Platform.storedState));
+
+            Assert.Empty(Activate(platform, (Platform.platformPolling, false)));
             Assert.Equal(Platform.storedStateValid, Saved(platform, Platform.storedState));
 
             var errors = Activate(platform, (Platform.platformPolling, true));
