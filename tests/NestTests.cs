@@ -127,25 +127,33 @@ namespace Tests
             using var cloud = new Cloud(events: true);
             using var platform = Cloud.NewPlatform();
             var seen = new List<string>();
-            CPLLCSDKPairedBinarySensor sensor = null;
+            var sensors = new Dictionary<string, CPLLCSDKPairedBinarySensor>();
             cloud.Nest.onAdd = d =>
             {
-                if (d is not NestCamera c || c.ID != "camera-1") return;
-                sensor = new CPLLCSDKPairedBinarySensor(platform, c, false, "Recent Events", "Person", "Motion", "Sound", "Sound", c.events, null, null);
+                if (d is not NestCamera c) return;
+                var sensor = new CPLLCSDKPairedBinarySensor(platform, c, false, "Recent Events", "Person", "Motion", "Sound", "Sound", c.events, null, null);
                 sensor.Link();
+                lock (sensors) sensors[c.ID] = sensor;
             };
-            cloud.Nest.onEvent = (c, e) => { lock (seen) seen.Add(c.ID + " " + e); sensor?.deviceEvent(e); };
+            // As Platform.onUpdate and onEvent pass them on to the paired sensor.
+            CPLLCSDKPairedBinarySensor Paired(string id) { lock (sensors) return sensors.GetValueOrDefault(id); }
+            cloud.Nest.onUpdate = d => { var sensor = Paired(d.ID); sensor?.updateDevice(d); sensor?.Update(); };
+            cloud.Nest.onEvent = (c, e) => { lock (seen) seen.Add(c.ID + " " + e); Paired(c.ID)?.deviceEvent(e); };
             cloud.Server.QueueEvent("camera-1", "motion");
+            cloud.Server.QueueEvent("doorbell-1", "chime");
 
             cloud.Linked();
 
-            Assert.True(Cloud.Until(() => cloud.Server.Queued == 0));
-            Assert.Equal(new[] { "camera-1 Motion" }, seen);
+            Assert.True(Cloud.Until(() => cloud.Server.Queued == 0 && seen.Count == 2));
+            Assert.Equal(new[] { "camera-1 Motion", "doorbell-1 Doorbell Ring" }, seen.OrderBy(s => s));
             var camera = cloud.Device<NestCamera>("camera-1");
             Assert.True(camera.isOn);
-            Assert.Equal(new[] { "Motion" }, sensor.Entity.RaisedEvents);
-            Assert.Equal(true, sensor.Entity.Properties["isOn"]?.Value);
-            Assert.True(Cloud.Until(() => !camera.isOn, 8));
+            Assert.Equal(new[] { "Motion" }, Paired("camera-1").Entity.RaisedEvents);
+            Assert.Equal(true, Paired("camera-1").Entity.Properties["isOn"]?.Value);
+            Assert.Equal(new[] { NestCamera.evRing }, Paired("doorbell-1").Entity.RaisedEvents);
+            Assert.Equal(false, Paired("doorbell-1").Entity.Properties["isOn"]?.Value);
+            Assert.True(Cloud.Until(() => Equals(Paired("camera-1").Entity.Properties["isOn"]?.Value, false), 8));
+            Assert.False(camera.isOn);
         }
 
         [Fact]

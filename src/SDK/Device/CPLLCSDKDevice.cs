@@ -76,12 +76,11 @@ namespace SOLNOTEC.SDK.Device
             _events = events ?? new List<string>();
         }
 
-        /// <summary>True when the named event is one this sensor reports; it then shows the sensor on.</summary>
+        /// <summary>True when the named event is one this sensor reports; it is then raised on the owner.</summary>
         public bool deviceEvent(string name)
         {
             if (!_events.Contains(name)) return false;
 
-            owner.SetProperty("isOn", true);
             owner.RaiseEvent(name);
 
             return true;
