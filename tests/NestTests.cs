@@ -119,6 +119,14 @@ namespace Tests
             Assert.Equal(15.5, t.heatCelsius);
             Assert.Contains(errors, e => e.Contains("Eco mode"));
             Assert.Equal(20.5, (double)cloud.Server.Traits("thermostat-1")["sdm.devices.traits.ThermostatTemperatureSetpoint"]["heatCelsius"]);
+
+            // Turned off while a request waits: the state read back has no setpoint, and the
+            // refused request goes back to the last one the device confirmed.
+            t.sendSmartCommand("Normal");
+            t.setHeatTemp(22);
+            t.sendModeCommand("Off");
+            Assert.True(Cloud.Until(() => t.heatCelsius == 20.5));
+            Assert.Contains(errors, e => e.Contains("Mode is OFF"));
         }
 
         [Fact]

@@ -621,9 +621,10 @@ namespace SOLNOTEC.Devices
 				if (heat != null) setHeatCelsius((double)heat);
 				if (cool != null) setCoolCelsius((double)cool);
 
-				// Baseline that revert restores after a failed request.
-				_runningHeat = heatCelsius;
-				_runningCool = coolCelsius;
+				// Baseline that revert restores after a failed request; a setpoint the state does
+				// not carry keeps its last confirmed value.
+				_runningHeat = heat ?? _runningHeat;
+				_runningCool = cool ?? _runningCool;
 
 				updateValues();
 

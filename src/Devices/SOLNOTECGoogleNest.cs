@@ -1022,7 +1022,7 @@ namespace SOLNOTEC.Devices
             return messages.Count;
         }
         /// <summary>
-        /// A message with a timestamp field causes a full listing instead. An update for an unknown
+        /// A relationUpdate message causes a full listing instead. An update for an unknown
         /// device relists unless the ID is in mSkipped. Traits are applied unless stamped earlier
         /// than the last applied ones, and camera events older than 120 s are dropped.
         /// </summary>
@@ -1030,7 +1030,7 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.HandleEvent " + message?.ToString(Formatting.None));
-            if (message["timestamp"] != null) { EnumerateDevices(); return; }
+            if (message["relationUpdate"] != null) { EnumerateDevices(); return; }
             JObject update = message["resourceUpdate"] as JObject;
             if (update == null) return;
             string id = idOf(text(update["name"]));

@@ -98,9 +98,13 @@ public class NestCloudServer : IDisposable
             return id;
         }
     }
-    void Queue(JObject data) => _msgs.Add(new Msg { AckId = Rand(), Id = N(),
-        Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None))),
-        Time = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") });
+    void Queue(JObject data)
+    {
+        var time = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        data["timestamp"] = time;
+        _msgs.Add(new Msg { AckId = Rand(), Id = N(), Time = time,
+            Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None))) });
+    }
     void Handle(HttpListenerContext ctx)
     {
         try
