@@ -149,10 +149,12 @@ namespace Tests
             cloud.Nest.onEvent = (c, e) => { lock (seen) seen.Add(c.ID + " " + e); Paired(c.ID)?.deviceEvent(e); };
             cloud.Server.QueueEvent("camera-1", "motion");
             cloud.Server.QueueEvent("doorbell-1", "chime");
+            cloud.Server.QueueEvent("camera-1", "person", 200);
 
             cloud.Linked();
 
-            Assert.True(Cloud.Until(() => cloud.Server.Queued == 0 && seen.Count == 2));
+            // Every message is handled before the batch is acknowledged; the stale one is left behind.
+            Assert.True(Cloud.Until(() => cloud.Server.Queued == 0));
             Assert.Equal(new[] { "camera-1 Motion", "doorbell-1 Doorbell Ring" }, seen.OrderBy(s => s));
             var camera = cloud.Device<NestCamera>("camera-1");
             Assert.True(camera.isOn);

@@ -63,7 +63,7 @@ namespace SOLNOTEC.Devices
         readonly Queue<string> mRecentEvents = new Queue<string>();
         readonly HashSet<string> mRecentEventIds = new HashSet<string>();
         /// <summary>
-        /// The latest publishTime applied to each device's traits; a trait update stamped earlier
+        /// The latest timestamp applied to each device's traits; a trait update stamped earlier
         /// than this is dropped.
         /// </summary>
         readonly Dictionary<string, DateTime> mTimeWhen = new Dictionary<string, DateTime>();
@@ -1044,9 +1044,9 @@ namespace SOLNOTEC.Devices
                 return;
             }
             DateTime at = DateTime.UtcNow;
-            string stamp = text(message["publishTime"]);
+            string stamp = text(message["timestamp"]);
             DateTime then;
-            // publishTime is read as UTC; if it is missing or unparsable the receipt time is used,
+            // timestamp is read as UTC; if it is missing or unparsable the receipt time is used,
             // and the message is neither checked against mTimeWhen nor stored in it.
             bool dated = DateTime.TryParse(stamp ?? string.Empty, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out then);
             if (dated) at = then;

@@ -83,7 +83,7 @@ public class NestCloudServer : IDisposable
     public string IssueCode() { var c = Rand(); lock (_l) _codes.Add(c); return c; }
     public void RevokeAll() { lock (_l) { _refresh.Clear(); _access.Clear(); } }
     public JObject Traits(string deviceId) { lock (_l) return _devices.TryGetValue(deviceId, out var d) ? (JObject)d["traits"].DeepClone() : throw new ArgumentException("unknown device"); }
-    public string QueueEvent(string deviceId, string kind)
+    public string QueueEvent(string deviceId, string kind, double ageSeconds = 0)
     {
         var ev = kind == "motion" ? "CameraMotion.Motion" : kind == "person" ? "CameraPerson.Person"
             : kind == "sound" ? "CameraSound.Sound" : kind == "chime" ? "DoorbellChime.Chime" : throw new ArgumentException("unknown kind");
@@ -94,13 +94,13 @@ public class NestCloudServer : IDisposable
             var id = Id();
             Queue(J("eventId", id, "resourceUpdate", J("name", DevName(deviceId), "events",
                 J("sdm.devices.events." + ev, J("eventSessionId", Id(), "eventId", Id()))),
-                "userId", "u1", "resourceGroup", new JArray(DevName(deviceId))));
+                "userId", "u1", "resourceGroup", new JArray(DevName(deviceId))), ageSeconds);
             return id;
         }
     }
-    void Queue(JObject data)
+    void Queue(JObject data, double ageSeconds = 0)
     {
-        var time = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        var time = DateTime.UtcNow.AddSeconds(-ageSeconds).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
         data["timestamp"] = time;
         _msgs.Add(new Msg { AckId = Rand(), Id = N(), Time = time,
             Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None))) });
