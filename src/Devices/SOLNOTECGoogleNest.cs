@@ -6,8 +6,8 @@
  * that pulls Pub/Sub messages. ReadMessages decodes and acknowledges pulled messages, and
  * HandleEvent routes each one to trait updates or camera events. Camera events are deduplicated,
  * and motion and person events are held on by a timer for each camera. mTokenLock guards the
- * tokens, mPollingLock the API client and backoff count, and mSignLock the poll and pull timers;
- * Dispose sets mStopping under mSignLock so that later starts and re-arms back out.
+ * tokens, mPollingLock the API client and backoff count, and mTimerLock the poll and pull timers;
+ * Dispose sets mStopping under mTimerLock so that later starts and re-arms back out.
  */
 using System;
 using System.Collections.Generic;
@@ -38,7 +38,7 @@ namespace SOLNOTEC.Devices
         /// sign-in leads back to with the code.
         /// </summary>
         public const string defaultSignIn = cAuthHost;
-        public const string defaultThroughput = cRedirect;
+        public const string defaultRedirect = cRedirect;
         /// <summary>
         /// The two scopes are separated by a space; signInAddress escapes the whole string, so the
         /// space is sent as %20.
@@ -49,7 +49,7 @@ namespace SOLNOTEC.Devices
         /// and never cleared, so a disposed instance refuses every later Link.
         /// </summary>
         volatile bool mStopping = false;
-        readonly object mSignLock = new object();
+        readonly object mTimerLock = new object();
         readonly object mTokenLock = new object();
         readonly object mPollingLock = new object();
         /// <summary>
@@ -76,12 +76,12 @@ namespace SOLNOTEC.Devices
         SOLNOTECHttp mLogin = null;
         SOLNOTECHttp mPull = null;
         SOLNOTECPolling mPolling = null;
-        SOLNOTECTimer mPollingTimer = null;
+        SOLNOTECTimer mPullTimer = null;
         /// <summary>
         /// Raised by StartEvents and StopEvents. Each pull chain captures the value it started with
         /// and stops once the two differ, so a timer from an earlier link cannot keep pulling.
         /// </summary>
-        int mPollingGeneration = 0;
+        int mPullGeneration = 0;
         string mRefreshToken = string.Empty;
         string mAccessToken = string.Empty;
         DateTime mTokenExpires = DateTime.MinValue;
@@ -344,7 +344,7 @@ namespace SOLNOTEC.Devices
                     return json?["access_token"] != null;
                 case HttpOutcome.NoAnswer:
                 case HttpOutcome.Later:
-                    return new bool?();
+                    return null;
                 default:
                     return false;
             }
@@ -357,9 +357,8 @@ namespace SOLNOTEC.Devices
         {
             string e = text(json?["error"]);
             if (e == null) e = text(json?["error"]?["message"]) ?? text(json?["error"]);
-            string s = e;
-            if (!string.IsNullOrEmpty(s))
-                return "=" + s;
+            if (!string.IsNullOrEmpty(e))
+                return "=" + e;
             return string.Empty;
         }
         /// <summary>
@@ -420,7 +419,7 @@ namespace SOLNOTEC.Devices
             {
                 using (SOLNOTECHttp server = TokenServer(10))
                 {
-                    JObject json; return PostToken(server, Revoke(token.Trim()), out json);
+                    JObject json; return PostToken(server, RefreshGrant(token.Trim()), out json);
                 }
             }
             catch (Exception e) { if (onException != null) onException("SOLNOTECGoogleNest.checkLogin", e); }
@@ -429,7 +428,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Builds the refresh_token grant form used by checkLogin and AuthHeaders.
         /// </summary>
-        string Revoke(string token)
+        string RefreshGrant(string token)
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.Revoke");
@@ -475,7 +474,7 @@ namespace SOLNOTEC.Devices
                 // mLogin is created on first need and reused only under mTokenLock, the same lock
                 // Dispose takes to dispose it.
                 if (server == null) server = mLogin = TokenServer(20);
-                bool? status = PostToken(server, Revoke(mRefreshToken), out json);
+                bool? status = PostToken(server, RefreshGrant(mRefreshToken), out json);
                 if (status != true)
                 {
                     if (status == false)
@@ -591,7 +590,7 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.Dispose");
-            lock (mSignLock) { mStopping = true; }
+            lock (mTimerLock) { mStopping = true; }
             StopPolling();
             StopEvents();
             lock (mHolds)
@@ -652,7 +651,7 @@ namespace SOLNOTEC.Devices
             lock (mPollingLock)
             {
                 if (mApi == null || mStopping) return null;
-                for (int attempt = 0; attempt < 2; attempt++)///* a 401 means the access token has gone: get another once, then go again */
+                for (int attempt = 0; attempt < 2; attempt++) // a 401 means the access token has gone: get another once, then go again
                 {
                     // A token failure counts as transient unless the token was refused, so Poll
                     // may spare it once.
@@ -685,8 +684,8 @@ namespace SOLNOTEC.Devices
                 onConsole("SOLNOTECGoogleNest.EnumerateDevices");
             try
             {
-                string by = Uri.EscapeDataString(projectId.Trim());
-                JObject json = Fetch("EnumerateDevices", () => mApi.getString(ApiUrl() + "enterprises/" + by + "/devices", null));
+                string project = Uri.EscapeDataString(projectId.Trim());
+                JObject json = Fetch("EnumerateDevices", () => mApi.getString(ApiUrl() + "enterprises/" + project + "/devices", null));
                 if (json == null) return false;
                 JArray devices = json["devices"] as JArray;
                 if (devices != null) foreach (JObject device in devices.OfType<JObject>()) IntroduceDevice(device);
@@ -739,14 +738,14 @@ namespace SOLNOTEC.Devices
             }
         }
         /// <summary>
-        /// Passes command to Fetch as the path under ApiUrl and feeds the answer to
+        /// Passes resource to Fetch as the path under ApiUrl and feeds the answer to
         /// IntroduceDevice; device is used only for the log line.
         /// </summary>
-        void CommandDevice(SOLNOTECBaseDevice device, string command)
+        void ReadDevice(SOLNOTECBaseDevice device, string resource)
         {
             if (onConsole != null)
-                onConsole("SOLNOTECGoogleNest.CommandDevice " + device.Name);
-            JObject json = Fetch("EnumerateDevices", () => mApi.getString(ApiUrl() + command, null));
+                onConsole("SOLNOTECGoogleNest.ReadDevice " + device.Name);
+            JObject json = Fetch("EnumerateDevices", () => mApi.getString(ApiUrl() + resource, null));
             if (json != null) IntroduceDevice(json);
         }
         /// <summary>
@@ -757,7 +756,7 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.StartPolling every " + pollingSeconds + " seconds");
-            lock (mSignLock)
+            lock (mTimerLock)
             {
                 if (mStopping) return;
                 mPolling?.Dispose();
@@ -769,14 +768,14 @@ namespace SOLNOTEC.Devices
             }
         }
         /// <summary>
-        /// Detaches the poller under mSignLock and disposes it outside the lock.
+        /// Detaches the poller under mTimerLock and disposes it outside the lock.
         /// </summary>
         void StopPolling()
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.StopPolling");
             SOLNOTECPolling p;
-            lock (mSignLock) { p = mPolling; mPolling = null; }
+            lock (mTimerLock) { p = mPolling; mPolling = null; }
             p?.Dispose();
         }
         /// <summary>
@@ -818,36 +817,36 @@ namespace SOLNOTEC.Devices
         /// and returns false. On success it rereads only while pull events are off; otherwise the
         /// new state is left to arrive through HandleEvent.
         /// </summary>
-        internal bool WriteThermostat(NestThermostat target, string oid, JObject body)
+        internal bool WriteThermostat(NestThermostat target, string command, JObject body)
         {
             if (onConsole != null)
-                onConsole("SOLNOTECGoogleNest.WriteThermostat " + target?.Name + " " + oid + " " + ((JToken)body)?.ToString(Formatting.None));
+                onConsole("SOLNOTECGoogleNest.WriteThermostat " + target?.Name + " " + command + " " + body?.ToString(Formatting.None));
             if (target == null) return false;
             try
             {
-                JObject request = new JObject { { "command", oid }, { "params", body ?? new JObject() } };
-                if (Fetch(target.Name + " " + oid, () => mApi.postString(ApiUrl() + target.resource + ":executeDevice", request.ToString(Formatting.None), null, "application/json")) == null)
+                JObject request = new JObject { { "command", command }, { "params", body ?? new JObject() } };
+                if (Fetch(target.Name + " " + command, () => mApi.postString(ApiUrl() + target.resource + ":executeDevice", request.ToString(Formatting.None), null, "application/json")) == null)
                 {
-                    CommandDevice(target, target.resource);
+                    ReadDevice(target, target.resource);
                     target.revert();
                     onUpdate?.Invoke(target);
                     return false;
                 }
-                if (!isEventsOn) CommandDevice(target, target.resource);
+                if (!isEventsOn) ReadDevice(target, target.resource);
                 return true;
             }
-            catch (Exception e) { if (onException != null) onException("Nest event " + oid, e); }
+            catch (Exception e) { if (onException != null) onException("Nest event " + command, e); }
             return false;
         }
         /// <summary>
-        /// Reports the failed command, then calls RestoreOptimistic and reports the thermostat
+        /// Reports the failed command, then calls revert and reports the thermostat
         /// again.
         /// </summary>
-        internal void FailThermostat(NestThermostat target, string oid)
+        internal void FailThermostat(NestThermostat target, string command)
         {
             if (onConsole != null)
-                onConsole("SOLNOTECGoogleNest.FailThermostat " + target?.Name + " " + oid);
-            if (onError != null) onError("Google Nest: " + target?.Name + "=" + oid);
+                onConsole("SOLNOTECGoogleNest.FailThermostat " + target?.Name + " " + command);
+            if (onError != null) onError("Google Nest: " + target?.Name + "=" + command);
             if (target == null) return;
             target.revert();
             if (onUpdate != null) onUpdate(target);
@@ -861,12 +860,12 @@ namespace SOLNOTEC.Devices
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.StartEvents " + subscription);
             if (string.IsNullOrEmpty(subscription?.Trim())) return;
-            lock (mSignLock)
+            lock (mTimerLock)
             {
                 if (mStopping) return;
-                int owner = ++mPollingGeneration;
+                int owner = ++mPullGeneration;
                 mPullIsLate = 0;
-                mPollingTimer = new SOLNOTECTimer(() => PullEvents(owner), 0.5, false, false);
+                mPullTimer = new SOLNOTECTimer(() => PullEvents(owner), 0.5, false, false);
             }
         }
         /// <summary>
@@ -878,7 +877,7 @@ namespace SOLNOTEC.Devices
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.StopEvents");
             SOLNOTECTimer parked;
-            lock (mSignLock) { ++mPollingGeneration; parked = mPollingTimer; mPollingTimer = null; }
+            lock (mTimerLock) { ++mPullGeneration; parked = mPullTimer; mPullTimer = null; }
             parked?.Dispose();
         }
         /// <summary>
@@ -889,11 +888,11 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECGoogleNest.ReArm " + wait);
-            lock (mSignLock)
+            lock (mTimerLock)
             {
-                if (mStopping || owner != mPollingGeneration) return;
-                mPollingTimer?.Dispose();
-                mPollingTimer = new SOLNOTECTimer(() => PullEvents(owner), wait, false, false);
+                if (mStopping || owner != mPullGeneration) return;
+                mPullTimer?.Dispose();
+                mPullTimer = new SOLNOTECTimer(() => PullEvents(owner), wait, false, false);
             }
         }
         /// <summary>
@@ -909,7 +908,7 @@ namespace SOLNOTEC.Devices
             double wait = 5;
             try
             {
-                if (mStopping || owner != mPollingGeneration) return;
+                if (mStopping || owner != mPullGeneration) return;
                 SOLNOTECHttp http = mPull;
                 if (http == null) return;
                 List<Action> pending = new List<Action>();
@@ -922,7 +921,7 @@ namespace SOLNOTEC.Devices
                 string body = http.postString(path + ":pull", "{\"maxMessages\":20}", null, "application/json");
                 // Checked again after the blocking request, which may have outlasted a StopEvents
                 // or a new Link.
-                if (owner != mPollingGeneration) return;
+                if (owner != mPullGeneration) return;
                 switch (http.Outcome)
                 {
                     case HttpOutcome.Ok:
@@ -974,15 +973,15 @@ namespace SOLNOTEC.Devices
         /// Reports only when the text differs from the last report. It always turns events off, so
         /// WriteThermostat goes back to rereading devices after commands.
         /// </summary>
-        void PullProblem(string still)
+        void PullProblem(string problem)
         {
             if (onConsole != null)
-                onConsole("SOLNOTECGoogleNest.PullProblem " + still);
-            if (still != mPullError)
+                onConsole("SOLNOTECGoogleNest.PullProblem " + problem);
+            if (problem != mPullError)
             {
-                if (onError != null) onError("Google Nest pull of " + subscription + " " + still);
+                if (onError != null) onError("Google Nest pull of " + subscription + " " + problem);
             }
-            mPullError = still;
+            mPullError = problem;
             SetIsEventsOn(false);
         }
         /// <summary>
@@ -1132,7 +1131,7 @@ namespace SOLNOTEC.Devices
                 lock (mHolds)
                 {
                     SOLNOTECTimer old;
-                    if (mHolds.TryGetValue(camera.ID, out old)) old.Dispose();///* another event holds it again, the wait starts over */
+                    if (mHolds.TryGetValue(camera.ID, out old)) old.Dispose(); // another event holds it again, the wait starts over
                     // No timer is made once stopping, since Dispose clears mHolds under this same
                     // lock.
                     if (!mStopping) mHolds[camera.ID] = new SOLNOTECTimer(() => ClearCameraEvents(camera), Math.Max(5, holdSeconds), false, false);

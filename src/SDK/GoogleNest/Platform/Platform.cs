@@ -132,7 +132,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
             platformOptions().addString(platformGoogleNestClient, "Google Nest Client", "The (Google) client id for which Google Nest authorization grants access", string.Empty, true, false);
             platformOptions().addString(platformGoogleNestSecret, "Google Nest Secret", "The (Google) client secret for which Google Nest authorization grants access", string.Empty, true, false);
 
-            platformOptions().addURL(platformGoogleNestSignIn, "Google Nest Sign-In", "HTTP address of Google Nest sign in address", SOLNOTECGoogleNest.defaultSignIn, SOLNOTECGoogleNest.defaultThroughput, true);
+            platformOptions().addURL(platformGoogleNestSignIn, "Google Nest Sign-In", "HTTP address of Google Nest sign in address", SOLNOTECGoogleNest.defaultSignIn, SOLNOTECGoogleNest.defaultRedirect, true);
             platformOptions().addString(platformGoogleNestCode, "Google Nest Code", "(One time code) from the Google Nest sign in", string.Empty, false, false);
 
             platformOptions().addBoolean(platformPolling, "Google Nest Polling", "Enable/disable polling of Google Nest events", false, false, false);
