@@ -24,7 +24,7 @@ namespace SOLNOTEC.Devices
 		private string _resource = string.Empty;
 		private List<string> _events = new List<string>();
 
-		internal NestCamera(String deviceID, String deviceName, JObject deviceInfo, String countryCode)
+		internal NestCamera(String deviceID, String deviceType, JObject deviceInfo, String countryCode)
 		{
 			setResource(deviceID);
 
@@ -39,7 +39,7 @@ namespace SOLNOTEC.Devices
 			// offered.
 			setDoorbell(deviceInfo?["sdm.devices.traits.DoorbellChime"] != null);
 
-			Model = isDoorbell ? "Nest Doorbell" : ((deviceName ?? String.Empty).EndsWith("_WESTINGHOUSE") ? "Nest Camera IQ" : "Dropcam Pro");
+			Model = isDoorbell ? "Nest Doorbell" : ((deviceType ?? String.Empty).EndsWith("_WESTINGHOUSE") ? "Nest Camera IQ" : "Dropcam Pro");
 
 			Name = SOLNOTECGoogleNest.nameOf(deviceInfo, countryCode, defaultName()) ?? defaultName();
 

@@ -27,7 +27,7 @@ namespace SOLNOTEC.Devices
 		/// Holds at most one waiting API command with its parameters, guarded by _debounce.
 		/// </summary>
 		private readonly Dictionary<string, JObject> _pending = new Dictionary<string, JObject>();
-		private SOLNOTECTimer _dobounceTimer = null;
+		private SOLNOTECTimer _debounceTimer = null;
 		/// <summary>
 		/// Setpoints as last taken from device state in update; revert restores these, and they
 		/// stay NaN until an update carries setpoints.
@@ -39,9 +39,9 @@ namespace SOLNOTEC.Devices
 		private string _ecoMode = "OFF";
 		private double _heatC = double.NaN;
 		private double _coolC = double.NaN;
-		private string _hvacState = string.Empty;
+		private string _hvacStatus = string.Empty;
 		private string _fanTimer = "OFF";
-		private bool _hasFan = false;
+		private bool _hasFanTimer = false;
 		/// <summary>
 		/// Full updates replace this JSON and partial updates merge into it; every reading is taken
 		/// from it.
@@ -135,12 +135,12 @@ namespace SOLNOTEC.Devices
 		{ 
 			get
 			{
-				return _hvacState;
+				return _hvacStatus;
 			} 
 		}
 		internal void setHvacStatus(string value)
 		{
-			_hvacState = value;
+			_hvacStatus = value;
 		}
 		public string fanTimer 
 		{ 
@@ -157,12 +157,12 @@ namespace SOLNOTEC.Devices
 		{ 
 			get
 			{
-				return _hasFan;
+				return _hasFanTimer;
 			} 
 		}
 		internal void setHasFanTimer(bool value)
 		{
-			_hasFan = value;
+			_hasFanTimer = value;
 		}
 		public bool isEco 
 		{
@@ -257,9 +257,9 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Returns Celsius with two decimals, for example 70 °F → 21.11.
 		/// </summary>
-		internal double intern(double Temperature)
+		internal double intern(double temperature)
 		{
-			return Math.Round(isCentigrade ? Temperature : (Temperature - 32.0d) * 5.0d / 9.0d, 2);
+			return Math.Round(isCentigrade ? temperature : (temperature - 32.0d) * 5.0d / 9.0d, 2);
 		}
 		private static double use(double a, double b)
 		{
@@ -450,8 +450,8 @@ namespace SOLNOTEC.Devices
 
 				// Replacing the timer restarts the wait, so only the last request in a burst is
 				// uploaded.
-				_dobounceTimer?.Dispose();
-				_dobounceTimer = new SOLNOTECTimer(debounced, 1, false, false);
+				_debounceTimer?.Dispose();
+				_debounceTimer = new SOLNOTECTimer(debounced, 1, false, false);
 			}
 		}
 		private void debounced()
@@ -488,8 +488,8 @@ namespace SOLNOTEC.Devices
 			lock (_debounce)
 			{
 				// Force no debounce when we send back post temp
-				_dobounceTimer?.Dispose();
-				_dobounceTimer = null;
+				_debounceTimer?.Dispose();
+				_debounceTimer = null;
 				_pending.Clear();
 			}
 
