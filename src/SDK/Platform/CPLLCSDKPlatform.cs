@@ -28,7 +28,7 @@ namespace SOLNOTEC.SDK.Platform
     public class CPLLCSDKPlatform : IDisposable
     {
         public const string platformPollingInterval = "PollingInterval";
-        public const string platformPollingEtrograde = "PollingBackoff";
+        public const string platformPollingBackoff = "PollingBackoff";
         public const int linkSeconds = 30;
 
         public Action<string> onConsole;

@@ -146,7 +146,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
                 platformOptions().addString(platformFakeBase, "Google Nest Fake Base URL", "Fake Google Nest API base URL", string.Empty, false, false);
             }
 
-            // Hidden saved values: the client-prefixed access token, the last one-time code
+            // Hidden saved values: the client-prefixed refresh token, the last one-time code
             // redeemed, and the sign-off state that storedSignOff keeps.
             platformOptions().addSaved(storedAccessToken, string.Empty);
             platformOptions().addSaved(storedSignIn, string.Empty);
@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
 
             establishSOLNOTEC();
 
-            platformOptions().addPolling(60, 30, 3600, true, platformPollingInterval, platformPollingEtrograde, null);
+            platformOptions().addPolling(60, 30, 3600, true, platformPollingInterval, platformPollingBackoff, null);
 
             platformOptions().addTempScale(true, null);
 
@@ -223,7 +223,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
                 // cycle is closed before a new one starts.
                 linkDone();
 
-                string accessToken;
+                string refreshToken;
                 bool linked, linkFail;
 
                 // Credentials and the link attempt run under _lockAdd so a deferLink retry cannot
@@ -256,11 +256,11 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
                     // true only when a new code was redeemed just now.
                     if (!validCodeCheck(out bool forceNewCode)) return;
 
-                    accessToken = storedAccess();
+                    refreshToken = storedAccess();
 
                     // Empty means no token is saved or it was saved for another client id; the
                     // user must sign in with a new code.
-                    if (accessToken == string.Empty)
+                    if (refreshToken == string.Empty)
                     {
                         invalidItems()[platformGoogleNestCode] = "Google Nest sign in required";
 
@@ -278,7 +278,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
                     // failure.
                     _loginFail = false;
 
-                    linked = _nestSDK.Link(accessToken);
+                    linked = _nestSDK.Link(refreshToken);
 
                     linkFail = _loginFail || _nestSDK.isRefused;
                 }
@@ -303,9 +303,7 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
         {
             onConsole?.Invoke("storedChanged");
 
-            var changed = new string[] { platformGoogleNestId, platformGoogleNestClient, platformGoogleNestSecret, platformGoogleNestSubscription, platformFakeBase, PlatformSOLNOTEC.platformSOLNOTECCommunity, PlatformSOLNOTEC.platformSOLNOTECSerial }.Any(item => isConfigurationChanged(item));
-
-            return changed;
+            return new string[] { platformGoogleNestId, platformGoogleNestClient, platformGoogleNestSecret, platformGoogleNestSubscription, platformFakeBase, PlatformSOLNOTEC.platformSOLNOTECCommunity, PlatformSOLNOTEC.platformSOLNOTECSerial }.Any(item => isConfigurationChanged(item));
         }
 
         /// <summary>
@@ -464,13 +462,13 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
             _loginFail = true;
         }
 
-        private void onSaveToken(string accessToken)
+        private void onSaveToken(string refreshToken)
         {
             onConsole?.Invoke("onSaveToken");
 
             // Saved as client id, newline, token, so "abc" and "t1" are stored as "abc\nt1". A
             // null or empty token clears the saved value.
-            storedAccess(storedAccessToken, string.IsNullOrEmpty(accessToken) ? string.Empty : _nestSDK.clientId + '\n' + accessToken);
+            storedAccess(storedAccessToken, string.IsNullOrEmpty(refreshToken) ? string.Empty : _nestSDK.clientId + '\n' + refreshToken);
         }
 
         private string storedAccess()
@@ -478,13 +476,13 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
             onConsole?.Invoke("storedAccess");
 
             var saved = storedAccess(storedAccessToken);
-            var cr = saved.IndexOf('\n');
-            // cr <= 0 rejects both a missing newline (-1) and an empty prefix (0). Example: with
+            var newline = saved.IndexOf('\n');
+            // newline <= 0 rejects both a missing newline (-1) and an empty prefix (0). Example: with
             // "abc\nt1" saved, client "abc" gets "t1", and client "xyz" gets empty, so a new
             // sign-in is required.
-            if (cr <= 0 || saved.Substring(0, cr) != _nestSDK.clientId) return string.Empty;
+            if (newline <= 0 || saved.Substring(0, newline) != _nestSDK.clientId) return string.Empty;
 
-            return saved.Substring(cr + 1);
+            return saved.Substring(newline + 1);
         }
 
         private string storedAccess(string item)
@@ -517,11 +515,11 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
             {
                 // Without a subscription a camera is only remembered once, with no duplicates, and
                 // is not paired until deferSubscribe.
-                if (device is NestCamera camera0 && _nestSDK.subscription == string.Empty)
+                if (device is NestCamera heldCamera && _nestSDK.subscription == string.Empty)
                 {
                     lock (_eventCameras)
                     {
-                        if (!_eventCameras.Contains(camera0)) _eventCameras.Add(camera0);
+                        if (!_eventCameras.Contains(heldCamera)) _eventCameras.Add(heldCamera);
                     }
 
                     return;
@@ -531,9 +529,9 @@ namespace SOLNOTEC.SDK.GoogleNest.Platform
                 // paired again.
                 if (filterPairedDevice(device)) return;
 
-                if (device is NestThermostat thermostat0)
+                if (device is NestThermostat thermostat)
                 {
-                    var hvac = new CPLLCSDKPairedHVAC(this, thermostat0, testingDevices());
+                    var hvac = new CPLLCSDKPairedHVAC(this, thermostat, testingDevices());
                     establishPairedDevice(hvac, device, hvac.UxCategory);
                 }
 
