@@ -20,13 +20,13 @@ namespace SOLNOTEC.License
 		public Action<string> onConsole;
 		public Func<bool> alsoOn;
 		private bool _isOn = false;
-		private SOLNOTECLogger _Logger = new SOLNOTECLogger();
+		private SOLNOTECLogger _logger = new SOLNOTECLogger();
 		private string m_driverVersion = "x.x.*";
 		private readonly Assembly driverAssembly;
 		private readonly string displayName;
 		private readonly bool _startOn;
 		private SOLNOTECFileFlag enableTrap;
-		private SOLNOTECFileFlag disableTrap;
+		private SOLNOTECFileFlag debugTrap;
 		private SOLNOTECPolling alsoTrap;
 		private bool alsoEnabled = false;
 		private bool disposed = false;
@@ -46,12 +46,12 @@ namespace SOLNOTEC.License
 		{
 			get
 			{
-				return _Logger;
+				return _logger;
 			}
 		}
 		private void setLogger(SOLNOTECLogger value)
 		{
-			_Logger = value;
+			_logger = value;
 		}
 		public bool isOn 
 		{
@@ -85,7 +85,7 @@ namespace SOLNOTEC.License
 			// Shut down file handle watcher
 			alsoTrap?.Dispose();
 			enableTrap?.Dispose();
-			disableTrap?.Dispose();
+			debugTrap?.Dispose();
 
 			Logger?.Stop();
 
@@ -93,7 +93,7 @@ namespace SOLNOTEC.License
 		public void Start()
 		{
 			// Setup and start watching for debugging
-			string m = this.driverAssembly.GetName().Name;
+			string driverName = this.driverAssembly.GetName().Name;
 
 			// Use helper class to stay consistent between modules
 			setDriverVersion(SOLNOTECLicenseFiles.driverVersion(this.driverAssembly));
@@ -103,21 +103,19 @@ namespace SOLNOTEC.License
 				setDriverVersion("x.x.*");
 			}
 
-			onConsole?.Invoke("SOLNOTECDebugSwitch.Start » assembly=" + m);
+			onConsole?.Invoke("SOLNOTECDebugSwitch.Start » assembly=" + driverName);
 
 			if (_startOn) CrestronConsole.PrintLine(displayName + " » " + driverVersion + " » on at startup");
-
-			string driverName = m;
 
 			// Both flags use the name "enabled", one scoped to the assembly name and one to
 			// ".debug"; either being set turns debugging on.
 			enableTrap = new SOLNOTECFileFlag("enabled", driverName);
-			disableTrap = new SOLNOTECFileFlag("enabled", ".debug");
+			debugTrap = new SOLNOTECFileFlag("enabled", ".debug");
 
 			var sentries = new SOLNOTECFileFlag[]
 			{
 				enableTrap,
-				disableTrap
+				debugTrap
 			};
 
 			foreach (var sentry in sentries)
@@ -186,7 +184,7 @@ namespace SOLNOTEC.License
 			{
 				// The startup flag keeps debugging on permanently.
 				debug = _startOn || alsoEnabled
-				|| (enableTrap?.isSet ?? false) || (disableTrap?.isSet ?? false);
+				|| (enableTrap?.isSet ?? false) || (debugTrap?.isSet ?? false);
 
 				// Check if target state
 				if (debug == isOn) return;
