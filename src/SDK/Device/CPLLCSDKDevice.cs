@@ -159,10 +159,10 @@ namespace SOLNOTEC.SDK.Device
             return new CPLLCSDKExtensionUIButtonList(iOwner(), item, number);
         }
 
-        protected SOLNOTECBaseDevice ioID() => record;
+        protected SOLNOTECBaseDevice listDevice() => record;
 
         protected ICPLLCOwner iOwner() => owner;
 
-        protected CPLLCSDKSettings kASCIOwner() => owner.Settings;
+        protected CPLLCSDKSettings ownerSettings() => owner.Settings;
     }
 }

@@ -20,11 +20,9 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"CPLLCSDKDeviceListInterlock:  ioID:  {ioID().Name}, position1ReportGroup:  {item}, positionButtonCount1: {number}");
+            onConsole?.Invoke($"CPLLCSDKDeviceListInterlock:  ioID:  {listDevice().Name}, position1ReportGroup:  {item}, positionButtonCount1: {number}");
 
-            CPLLCSDKExtensionUIListInterlock list = new CPLLCSDKExtensionUIListInterlock(iOwner(), kASCIOwner().coverType, 100, item, number);
-
-            return list;
+            return new CPLLCSDKExtensionUIListInterlock(iOwner(), ownerSettings().coverType, 100, item, number);
         }
 
         public string Current
@@ -42,7 +40,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke("CPLLCSDKDeviceListItem:  ioID:  " + ioID().Name + ", setMode(mode): " + mode);
+            onConsole?.Invoke("CPLLCSDKDeviceListItem:  ioID:  " + listDevice().Name + ", setMode(mode): " + mode);
 
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }

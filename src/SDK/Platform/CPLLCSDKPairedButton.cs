@@ -6,7 +6,6 @@
  */
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
-using SOLNOTEC.SDK.Platform;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using System.Collections.Generic;
@@ -70,12 +69,12 @@ namespace SOLNOTEC.SDK.Platform
 
             // The button object is built only after all settings are in place, so it starts from
             // the final configuration.
-            CPLLCSDKDevice(new CPLLCSDKDeviceButton(Base, this.device()));
+            deviceButton(new CPLLCSDKDeviceButton(Base, this.device()));
 
             // Configuration applied to the button object comes back through
             // ApplyConfigurationItems to applyPaired.
-            CPLLCSDKDevice().establishAttributes(ApplyConfigurationItems);
-            CPLLCSDKDevice().establishProperties();
+            deviceButton().establishAttributes(ApplyConfigurationItems);
+            deviceButton().establishProperties();
         }
         #endregion
         #region Variables
@@ -85,11 +84,11 @@ namespace SOLNOTEC.SDK.Platform
 
         private void device(SOLNOTECButtonDevice value) { _device = value; }
 
-        private CPLLCSDKDeviceButton _solnotecSDKDevice;
+        private CPLLCSDKDeviceButton _deviceButton;
 
-        private CPLLCSDKDeviceButton CPLLCSDKDevice() { return _solnotecSDKDevice; }
+        private CPLLCSDKDeviceButton deviceButton() { return _deviceButton; }
 
-        private void CPLLCSDKDevice(CPLLCSDKDeviceButton value) { _solnotecSDKDevice = value; }
+        private void deviceButton(CPLLCSDKDeviceButton value) { _deviceButton = value; }
 
         public override string ToString()
         {
@@ -111,10 +110,10 @@ namespace SOLNOTEC.SDK.Platform
 
             _name = device().Name;
 
-            CPLLCSDKDevice().onConsole = toConsole;
-            CPLLCSDKDevice().onException = onException;
+            deviceButton().onConsole = toConsole;
+            deviceButton().onException = onException;
 
-            CPLLCSDKDevice().Link();
+            deviceButton().Link();
         }
 
         /// <summary>
@@ -124,7 +123,7 @@ namespace SOLNOTEC.SDK.Platform
         {
             onConsole?.Invoke($"updateDevice - {device().Name} - {nameof(Trigger)} - {user}");
 
-            CPLLCSDKDevice().triggerEvent();
+            deviceButton().triggerEvent();
         }
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
@@ -133,15 +132,15 @@ namespace SOLNOTEC.SDK.Platform
         }
         #endregion
         #region Control surface
-        public override void onInitialize() => CPLLCSDKDevice().updateUIInitialize();
+        public override void onInitialize() => deviceButton().updateUIInitialize();
 
-        public override void onUpdate() => CPLLCSDKDevice().updateUI();
+        public override void onUpdate() => deviceButton().updateUI();
         #endregion
         #region Disposal
         private void dispose()
         {
             // Null-safe, so disposal before the button object exists does nothing.
-            CPLLCSDKDevice()?.Dispose();
+            deviceButton()?.Dispose();
         }
         #endregion
         #region Event handlers
@@ -149,7 +148,7 @@ namespace SOLNOTEC.SDK.Platform
         {
             // Only refreshes the page with the button record. This class has no onApplied
             // callback.
-            applyPage(CPLLCSDKDevice(), device(), false);
+            applyPage(deviceButton(), device(), false);
         }
         #endregion
     }

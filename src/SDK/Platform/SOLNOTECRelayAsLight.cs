@@ -1,5 +1,4 @@
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.SDK.Platform;
 
 namespace SOLNOTEC.SDK.Platform
 {
